@@ -62,9 +62,8 @@ public class UpdateHandler : MonoBehaviour
             yield return new WaitForEndOfFrame();
         }
 
-        // A timer that lands exactly on 0 fails this check and goes to the else branch while the
-        // request may still be unfinished.
-        if (timer < 0)
+        // An unfinished request takes the timeout path, also when the timer lands exactly on 0.
+        if (!www.isDone)
         {
             Debug.Log("Timeout, can not access data, continue to start scene");
             loadAssetBundlesFromCache();
@@ -219,9 +218,6 @@ public class UpdateHandler : MonoBehaviour
                     www.Dispose();
                     continue;
                 }
-                // The bytes are written before the error check, so a failed request can still
-                // leave a file at savePath.
-                File.WriteAllBytes(savePath, www.bytes);
                 yield return new WaitForSeconds(0.5f);
                 if (!string.IsNullOrEmpty(www.error))
                 {
@@ -229,6 +225,8 @@ public class UpdateHandler : MonoBehaviour
                 }
                 else
                 {
+                    // Written only after the error check, so a failed request leaves no file.
+                    File.WriteAllBytes(savePath, www.bytes);
                     if (File.Exists(savePath))
                     {
                         Debug.Log("File.Exists (savePath)");

@@ -317,8 +317,8 @@ public class VideoHandler : MonoBehaviour
         else
         {
             float currentSeconds = CurrentPlayer.GetSeekPosition() / 1000;
-            // A duration of 0 makes this percentage infinite or NaN before it is converted.
-            float percent = (float)CurrentPlayer.GetSeekPosition() / (float)CurrentPlayer.GetDuration() * 100;
+            // A duration of 0, before the player knows it, counts as 0 percent.
+            float percent = CurrentPlayer.GetDuration() == 0 ? 0 : (float)CurrentPlayer.GetSeekPosition() / (float)CurrentPlayer.GetDuration() * 100;
             GoogleTracker.Instance.trackEvent("Video Stop", currentVideo, "Abbruch nach " + (long)currentSeconds + " Sekunden", Convert.ToInt64(percent));
         }
         
