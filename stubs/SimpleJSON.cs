@@ -50,7 +50,7 @@ namespace SimpleJSON
             {
                 if (element.ValueKind == JsonValueKind.String)
                     return element.GetString();
-                if (element.ValueKind == JsonValueKind.Number || element.ValueKind == JsonValueKind.True || element.ValueKind == JsonValueKind.False)
+                if (element.ValueKind == JsonValueKind.Number)
                     return element.GetRawText();
                 return string.Empty;
             }

@@ -245,7 +245,6 @@ namespace UnityEngine
     {
         public static ScreenOrientation orientation = ScreenOrientation.Portrait;
         public static int sleepTimeout;
-        public static int width { get { return orientation == ScreenOrientation.LandscapeLeft ? 1920 : 1080; } }
         public static int height { get { return orientation == ScreenOrientation.LandscapeLeft ? 1080 : 1920; } }
     }
 

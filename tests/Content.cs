@@ -103,6 +103,17 @@ public sealed class Content : IDisposable
         Assert.True(RunUntil(() => SceneManager.GetSceneByName(Scenes.ARMain).isLoaded));
     }
 
+    /// <summary>
+    /// Starts with nothing downloaded and skips the offer.
+    /// </summary>
+    public void StartSkipped()
+    {
+        Start();
+        Assert.True(RunUntil(() => Visible("SkipButton")));
+        Commands.Run("press skip");
+        Assert.True(RunUntil(() => SceneManager.GetSceneByName(Scenes.ARMain).isLoaded));
+    }
+
     public static bool RunUntil(Func<bool> condition, float seconds = 10)
     {
         for (float time = 0; time < seconds; time += Engine.frameTime)

@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -53,10 +52,7 @@ public class SceneTests
     {
         using (Content content = new Content())
         {
-            content.Start();
-            Assert.True(Content.RunUntil(() => Content.Visible("SkipButton")));
-            Commands.Run("press skip");
-            Assert.True(Content.RunUntil(() => Loaded(Scenes.ARMain)));
+            content.StartSkipped();
 
             Commands.Run("see house");
             Engine.Run(0.5f);

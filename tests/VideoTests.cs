@@ -242,10 +242,7 @@ public class VideoTests
     {
         using (Content content = new Content())
         {
-            content.Start();
-            Assert.True(Content.RunUntil(() => Content.Visible("SkipButton")));
-            Commands.Run("press skip");
-            Assert.True(Content.RunUntil(() => Content.Visible("LinkButton")));
+            content.StartSkipped();
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
