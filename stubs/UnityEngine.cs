@@ -1,304 +1,352 @@
-// Stand-in for the Unity engine (UnityEngine), which can't run here: game objects, components,
-// transforms and the engine services that the scripts call, with the behaviour they rely on.
+// Stand-in for the Unity engine, which can't run here; Engine is the host's side of it.
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using UnityEngine.SceneManagement;
 
-namespace UnityEngine
-{
-    public class GameObject
-    {
-        public string name;
-        internal readonly List<Component> components = new List<Component>();
-        internal Scene sceneOfRoot;
-        internal bool destroyed;
-        bool active = true;
+namespace UnityEngine {
+	public class GameObject {
+		public string name;
+		internal readonly List<Component> components = new();
+		internal Scene sceneOfRoot = Engine.sceneBeingMade ?? SceneManager.activeScene;
+		internal bool destroyed;
+		bool active = true;
+		public GameObject() : this("New Game Object") { }
 
-        public GameObject() : this("New Game Object") { }
+		public GameObject(string name) {
+			this.name = name;
+			Engine.objects.Add(this);
+			AddComponent<Transform>();
+		}
 
-        public GameObject(string name)
-        {
-            this.name = name;
-            sceneOfRoot = Engine.sceneBeingMade ?? SceneManager.activeScene;
-            Engine.objects.Add(this);
-            AddComponent<Transform>();
-        }
+		public Transform transform => (Transform)components[0];
+		public GameObject gameObject => this;
+		public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+		internal Scene scene => transform.parent == null ? sceneOfRoot : transform.parent.gameObject.scene;
 
-        public Transform transform { get { return (Transform)components[0]; } }
-        public GameObject gameObject { get { return this; } }
-        public bool activeSelf { get { return active; } }
-        public bool activeInHierarchy { get { return active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+		public void SetActive(bool value) {
+			active = value;
+			Engine.Awake(this);
+		}
 
-        /// <summary>
-        /// A child belongs to the scene of its root.
-        /// </summary>
-        internal Scene scene
-        {
-            get
-            {
-                Transform root = transform;
-                while (root.parent != null)
-                    root = root.parent;
-                return root.gameObject.sceneOfRoot;
-            }
-        }
+		public T AddComponent<T>() where T : Component, new() {
+			T component = new T { gameObject = this };
+			components.Add(component);
+			Engine.Awake(this);
+			return component;
+		}
 
-        public void SetActive(bool value)
-        {
-            bool wasActive = activeInHierarchy;
-            active = value;
-            if (!wasActive && activeInHierarchy)
-                Engine.Awake(this);
-            else if (wasActive && !activeInHierarchy)
-                Engine.StopCoroutinesOfInactive();
-        }
+		public T GetComponent<T>() where T : Component => components.OfType<T>().FirstOrDefault();
+		public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component => components.OfType<T>().Concat(transform.children.Where(c => includeInactive || c.gameObject.activeInHierarchy).SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
+	}
 
-        public T AddComponent<T>() where T : Component, new()
-        {
-            T component = new T();
-            component.gameObject = this;
-            components.Add(component);
-            Engine.Awake(this);
-            return component;
-        }
+	public class Component {
+		public GameObject gameObject { get; internal set; }
+		public Transform transform => gameObject.transform;
+		public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
+	}
 
-        public T GetComponent<T>() where T : Component
-        {
-            return components.OfType<T>().FirstOrDefault();
-        }
+	public class Behaviour : Component { public bool enabled = true; }
 
-        /// <summary>
-        /// This object's components of type T and those of every object below it.
-        /// </summary>
-        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
-        {
-            List<T> found = new List<T>();
-            if (includeInactive || activeInHierarchy)
-            {
-                found.AddRange(components.OfType<T>());
-                foreach (Transform child in transform.children)
-                    found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
-            }
-            return found.ToArray();
-        }
-    }
+	public class MonoBehaviour : Behaviour {
+		internal bool awoken, started;
+		public void StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
+	}
 
-    public class Component
-    {
-        public GameObject gameObject { get; internal set; }
-        public Transform transform { get { return gameObject.transform; } }
+	public class Transform : Component {
+		internal readonly List<Transform> children = new();
+		public Transform parent { get; private set; }
 
-        public T GetComponent<T>() where T : Component
-        {
-            return gameObject.GetComponent<T>();
-        }
-    }
+		public void SetParent(Transform newParent) {
+			if (newParent == this) {
+				Debug.Log("Error: " + gameObject.name + " can't parent itself");
+				return;
+			}
+			gameObject.sceneOfRoot = gameObject.scene;
+			if (parent != null)
+				parent.children.Remove(this);
+			parent = newParent;
+			if (parent != null)
+				parent.children.Add(this);
+		}
+	}
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+	public class Renderer : Behaviour { public Material material = new(); }
+	public class Collider : Behaviour { }
+	public class Material { public Texture mainTexture; }
+	public class Texture { }
+	public class Texture2D : Texture { public static readonly Texture2D blackTexture = new(); }
+	public static class Debug { public static void Log(object message) => Console.Error.WriteLine(message); }
+	public static class Time { public static float deltaTime => Engine.frameTime; }
+	public class WaitForEndOfFrame { }
 
-    /// <summary>
-    /// The loop calls the private Awake, Start and Update of a script by name, as Unity does.
-    /// </summary>
-    public class MonoBehaviour : Behaviour
-    {
-        internal bool awoken;
-        internal bool started;
+	public class WaitForSeconds {
+		internal readonly float seconds;
+		public WaitForSeconds(float seconds) => this.seconds = seconds;
+	}
 
-        public void StartCoroutine(IEnumerator routine)
-        {
-            Engine.StartCoroutine(this, routine);
-        }
-    }
+	public class AsyncOperation {
+		public bool allowSceneActivation = true;
+		public float progress { get; internal set; }
+		public bool isDone { get; internal set; }
+		internal Scene scene;
+		internal LoadSceneMode mode;
+		internal bool atOnce;
+	}
 
-    public class Transform : Component
-    {
-        Transform parentTransform;
-        internal readonly List<Transform> children = new List<Transform>();
+	public static class Application {
+		public static string persistentDataPath { get; set; }
 
-        public Transform parent { get { return parentTransform; } }
+		public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.buildScenes.ContainsKey(levelName) || AssetBundle.scenes.Contains(levelName);
 
-        /// <summary>
-        /// Without a parent the object becomes a root of the scene it was in.
-        /// </summary>
-        public void SetParent(Transform newParent)
-        {
-            if (newParent == this)
-            {
-                Debug.Log("Error: " + gameObject.name + " can't be its own parent");
-                return;
-            }
-            Scene scene = gameObject.scene;
-            if (parentTransform != null)
-                parentTransform.children.Remove(this);
-            parentTransform = newParent;
-            if (newParent != null)
-                newParent.children.Add(this);
-            else
-                gameObject.sceneOfRoot = scene;
-        }
-    }
+		public static void OpenURL(string url) => Console.WriteLine("browser opens " + url);
+	}
 
-    public class Renderer : Component
-    {
-        public bool enabled = true;
-        public Material material = new Material();
-    }
+	public enum ScreenOrientation { Portrait, LandscapeLeft, AutoRotation }
+	public static class SleepTimeout { public const int NeverSleep = -1; }
 
-    public class Collider : Component
-    {
-        public bool enabled = true;
-    }
+	public static class Screen {
+		public static ScreenOrientation orientation;
+		public static int sleepTimeout;
+		public static int height => 1920;
+	}
 
-    public class Material
-    {
-        public Texture mainTexture;
-    }
+	public static class Input {
+		internal static bool touched;
+		public static (float x, float y) mousePosition;
+		public static bool GetMouseButtonDown(int button) => button == 0 && touched;
+	}
 
-    public class Texture { }
+	public static class PlayerPrefs {
+		static Dictionary<string, int> values;
+		static string file;
 
-    public class Texture2D : Texture
-    {
-        public static readonly Texture2D blackTexture = new Texture2D();
-    }
+		static Dictionary<string, int> Values() {
+			string path = Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt");
+			if (path != file) {
+				file = path;
+				values = File.Exists(path) ? File.ReadAllLines(path).Select(l => l.Split('\t')).ToDictionary(p => p[0], p => int.Parse(p[1])) : new Dictionary<string, int>();
+			}
+			return values;
+		}
 
-    public struct Vector3
-    {
-        public float x, y, z;
+		public static int GetInt(string key, int defaultValue = 0) {
+			int value;
+			return Values().TryGetValue(key, out value) ? value : defaultValue;
+		}
 
-        public Vector3(float x, float y, float z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
-    }
+		public static void SetInt(string key, int value) {
+			Values()[key] = value;
+			File.WriteAllLines(file, values.Select(p => p.Key + "\t" + p.Value));
+		}
+	}
 
-    public static class Debug
-    {
-        public static void Log(object message)
-        {
-            System.Console.Error.WriteLine(message);
-        }
-    }
+	public static class Resources {
+		public static void UnloadUnusedAssets() { }
+	}
 
-    public static class Time
-    {
-        public static float deltaTime { get { return Engine.frameTime; } }
-    }
+	public static class Engine {
+		public const float frameTime = 1f / 32;
+		internal static readonly List<GameObject> objects = new();
+		internal static readonly Dictionary<string, Action> buildScenes = new();
+		static readonly List<Routine> routines = new();
+		internal static Scene sceneBeingMade;
+		static int frame;
+		static double time;
+		public static Action<string> makeBundleScene;
 
-    public class WaitForEndOfFrame { }
+		class Routine { public MonoBehaviour owner; public IEnumerator body; public int frame; public double until; }
 
-    public class WaitForSeconds
-    {
-        internal readonly float seconds;
+		public static void AddScene(string name, Action make) => buildScenes[name] = make;
 
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
-    }
+		// A new start of the app.
+		public static void Reset() {
+			objects.Clear();
+			buildScenes.Clear();
+			routines.Clear();
+			SceneManager.Reset();
+			AssetBundle.scenes.Clear();
+			Screen.orientation = ScreenOrientation.Portrait;
+		}
 
-    public class AsyncOperation
-    {
-        public bool allowSceneActivation = true;
-        public float progress { get; internal set; }
-        public bool isDone { get; internal set; }
-        internal Scene scene;
-        internal LoadSceneMode mode;
-        internal bool atOnce;
-    }
+		public static void Start() {
+			SceneManager.LoadScene(buildScenes.Keys.First());
+			Frame();
+		}
 
-    public static class Application
-    {
-        public static string persistentDataPath { get; set; }
+		public static void Touch(float x, float y) {
+			Input.mousePosition = (x, y);
+			Input.touched = true;
+		}
 
-        public static bool CanStreamedLevelBeLoaded(string levelName)
-        {
-            return Engine.sceneMakers.ContainsKey(levelName) || AssetBundle.scenes.Contains(levelName);
-        }
+		public static void Run(float seconds) {
+			for (int i = 0; i < Math.Round(seconds / frameTime); i++)
+				Frame();
+		}
 
-        /// <summary>
-        /// The phone's browser: the URL is printed.
-        /// </summary>
-        public static void OpenURL(string url)
-        {
-            System.Console.WriteLine("browser opens " + url);
-        }
-    }
+		// Scene loads, Start, Update, coroutines; the rest of the frame is slept out, for web requests.
+		public static void Frame() {
+			Stopwatch watch = Stopwatch.StartNew();
+			frame++;
+			time += frameTime;
+			SceneManager.Advance();
+			List<MonoBehaviour> behaviours = objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+			foreach (MonoBehaviour b in behaviours.Where(b => b.awoken && !b.started && b.enabled && b.gameObject.activeInHierarchy)) {
+				b.started = true;
+				Call(b, "Start");
+			}
+			foreach (MonoBehaviour b in behaviours.Where(b => b.started && b.enabled && b.gameObject.activeInHierarchy))
+				Call(b, "Update");
+			foreach (Routine r in routines.ToList()) {
+				if (!r.owner.gameObject.activeInHierarchy)
+					routines.Remove(r);
+				else if (IsReady(r) && !Step(r))
+					routines.Remove(r);
+			}
+			Input.touched = false;
+			Thread.Sleep(Math.Max(0, (int)(frameTime * 1000 - watch.ElapsedMilliseconds)));
+		}
 
-    public enum ScreenOrientation { Portrait, LandscapeLeft, AutoRotation }
+		internal static void MakeScene(Scene scene) {
+			sceneBeingMade = scene;
+			if (buildScenes.ContainsKey(scene.name))
+				buildScenes[scene.name]();
+			else
+				makeBundleScene(scene.name);
+			sceneBeingMade = null;
+			scene.isLoaded = true;
+			foreach (GameObject root in scene.GetRootGameObjects())
+				Awake(root);
+		}
 
-    public static class SleepTimeout
-    {
-        public const int NeverSleep = -1;
-    }
+		internal static void Awake(GameObject gameObject) {
+			if (sceneBeingMade != null || !gameObject.activeInHierarchy)
+				return;
+			foreach (MonoBehaviour b in gameObject.components.OfType<MonoBehaviour>().Where(b => !b.awoken).ToList()) {
+				b.awoken = true;
+				Call(b, "Awake");
+			}
+			foreach (Transform child in gameObject.transform.children.ToList())
+				Awake(child.gameObject);
+		}
 
-    /// <summary>
-    /// A phone held in portrait, or turned when the orientation is LandscapeLeft.
-    /// </summary>
-    public static class Screen
-    {
-        public static ScreenOrientation orientation = ScreenOrientation.Portrait;
-        public static int sleepTimeout;
-        public static int height { get { return orientation == ScreenOrientation.LandscapeLeft ? 1080 : 1920; } }
-    }
+		// Awake, Start and Update are found by name; an exception ends that call alone.
+		static void Call(MonoBehaviour b, string method) {
+			try {
+				b.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(b, null);
+			}
+			catch (TargetInvocationException e) {
+				Debug.Log(e.InnerException);
+			}
+		}
 
-    /// <summary>
-    /// The host sets a touch for one frame; y counts from the bottom.
-    /// </summary>
-    public static class Input
-    {
-        internal static bool touched;
-        public static Vector3 mousePosition;
+		internal static void StartCoroutine(MonoBehaviour owner, IEnumerator body) {
+			Routine r = new Routine { owner = owner, body = body };
+			if (Step(r))
+				routines.Add(r);
+		}
 
-        public static bool GetMouseButtonDown(int button)
-        {
-            return button == 0 && touched;
-        }
-    }
+		// False when the coroutine has ended or thrown.
+		static bool Step(Routine r) {
+			try {
+				if (!r.body.MoveNext())
+					return false;
+			}
+			catch (Exception e) {
+				Debug.Log(e);
+				return false;
+			}
+			r.frame = frame;
+			r.until = time + (r.body.Current is WaitForSeconds ? ((WaitForSeconds)r.body.Current).seconds - 1e-6 : 0);
+			return true;
+		}
 
-    /// <summary>
-    /// Kept in a file in the data folder, so that the next start sees them.
-    /// </summary>
-    public static class PlayerPrefs
-    {
-        static Dictionary<string, int> values;
-        static string file;
+		static bool IsReady(Routine r) {
+			object current = r.body.Current;
+			return frame > r.frame && time >= r.until && (current is AsyncOperation ? ((AsyncOperation)current).isDone : !(current is WWW) || ((WWW)current).isDone);
+		}
+	}
+}
 
-        static Dictionary<string, int> Values()
-        {
-            string path = Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt");
-            if (path != file)
-            {
-                file = path;
-                values = new Dictionary<string, int>();
-                if (File.Exists(path))
-                    foreach (string line in File.ReadAllLines(path))
-                        values[line.Substring(0, line.LastIndexOf('\t'))] = int.Parse(line.Substring(line.LastIndexOf('\t') + 1));
-            }
-            return values;
-        }
+namespace UnityEngine.SceneManagement {
+	public enum LoadSceneMode { Single, Additive }
 
-        public static int GetInt(string key, int defaultValue = 0)
-        {
-            int value;
-            return Values().TryGetValue(key, out value) ? value : defaultValue;
-        }
+	public class Scene {
+		public string name { get; private set; }
+		public bool isLoaded { get; internal set; }
 
-        public static void SetInt(string key, int value)
-        {
-            Values()[key] = value;
-            File.WriteAllLines(file, values.Select(pair => pair.Key + "\t" + pair.Value));
-        }
-    }
+		internal Scene(string name) => this.name = name;
+		public GameObject[] GetRootGameObjects() => Engine.objects.Where(o => o.transform.parent == null && o.sceneOfRoot == this).ToArray();
+	}
 
-    public static class Resources
-    {
-        public static void UnloadUnusedAssets() { }
-    }
+	public static class SceneManager {
+		static readonly List<Scene> scenes = new();
+		static readonly List<AsyncOperation> loads = new();
+		// Last loaded in single mode: new objects go there.
+		internal static Scene activeScene;
+		public static int sceneCount => scenes.Count;
+		public static Scene GetSceneAt(int index) => scenes[index];
+		public static Scene GetSceneByName(string name) => scenes.Find(s => s.name == name) ?? new Scene(name);
+		public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode, true);
+		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode, false);
+
+		static AsyncOperation Load(string sceneName, LoadSceneMode mode, bool atOnce) {
+			if (!Application.CanStreamedLevelBeLoaded(sceneName)) {
+				Debug.Log("Error: scene " + sceneName + " can't be loaded");
+				return null;
+			}
+			AsyncOperation operation = new AsyncOperation { scene = new Scene(sceneName), mode = mode, atOnce = atOnce };
+			scenes.Add(operation.scene);
+			loads.Add(operation);
+			return operation;
+		}
+
+		// LoadScene loads at the next frame; LoadSceneAsync rises, held at 0.9 until activation.
+		internal static void Advance() {
+			foreach (AsyncOperation operation in loads.ToList()) {
+				operation.progress = Math.Min(0.9f, operation.progress + 0.3f);
+				if (!operation.atOnce && (!operation.allowSceneActivation || operation.progress < 0.9f))
+					continue;
+				loads.Remove(operation);
+				if (operation.mode == LoadSceneMode.Single) {
+					foreach (Scene other in scenes.Where(s => s != operation.scene).ToList())
+						UnloadScene(other.name);
+					activeScene = operation.scene;
+				}
+				Engine.MakeScene(operation.scene);
+				operation.progress = 1;
+				operation.isDone = true;
+			}
+		}
+
+		public static bool UnloadScene(string sceneName) {
+			Scene scene = scenes.Find(s => s.name == sceneName);
+			if (scene == null)
+				return false;
+			foreach (GameObject o in Engine.objects.Where(o => o.scene == scene).ToList()) {
+				o.destroyed = true;
+				Engine.objects.Remove(o);
+			}
+			scenes.Remove(scene);
+			scene.isLoaded = false;
+			return true;
+		}
+
+		public static void MoveGameObjectToScene(GameObject go, Scene scene) {
+			if (go.transform.parent != null || !scenes.Contains(scene))
+				throw new ArgumentException("only a root object moves to a loaded scene");
+			go.sceneOfRoot = scene;
+		}
+
+		internal static void Reset() {
+			scenes.Clear();
+			loads.Clear();
+			activeScene = null;
+		}
+	}
 }

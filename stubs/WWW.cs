@@ -1,128 +1,82 @@
-// Stand-in for Unity's WWW, Caching and AssetBundle: a real HTTP GET, a bundle cache folder in the
-// data folder, and a bundle file of plain text, one scene name a line.
+// Stand-in for Unity's WWW, Caching and AssetBundle; a bundle here is a text file of scene names.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
-namespace UnityEngine
-{
-    public class WWW : IDisposable
-    {
-        static readonly HttpClient client = new HttpClient();
-        readonly CancellationTokenSource cancel = new CancellationTokenSource();
-        volatile bool done;
-        byte[] data = new byte[0];
-        string failure;
-        long received;
-        long length;
-        AssetBundle bundle;
+namespace UnityEngine {
+	public class WWW : IDisposable {
+		static readonly HttpClient client = new();
+		volatile bool done;
+		byte[] data = new byte[0];
+		string failure;
+		long received, length;
+		AssetBundle bundle;
+		public WWW(string url) : this(url, null) { }
 
-        public WWW(string url) : this(url, null) { }
+		WWW(string url, string cacheFile) {
+			done = cacheFile != null && File.Exists(cacheFile);
+			if (done)
+				data = File.ReadAllBytes(cacheFile);
+			else
+				Task.Run(() => Fetch(url, cacheFile));
+		}
 
-        WWW(string url, string cacheFile)
-        {
-            if (cacheFile != null && File.Exists(cacheFile))
-            {
-                data = File.ReadAllBytes(cacheFile);
-                done = true;
-            }
-            else
-            {
-                Task.Run(() => Fetch(url, cacheFile));
-            }
-        }
+		public static WWW LoadFromCacheOrDownload(string url, int version) {
+			string cache = Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Cache")).FullName;
+			return new WWW(url, Path.Combine(cache, Uri.EscapeDataString(url) + "@" + version));
+		}
 
-        /// <summary>
-        /// Reads the cache when that url at that version is there, else downloads and stores it.
-        /// </summary>
-        public static WWW LoadFromCacheOrDownload(string url, int version)
-        {
-            return new WWW(url, Path.Combine(Application.persistentDataPath, "Cache", Uri.EscapeDataString(url) + "@" + version));
-        }
+		async Task Fetch(string url, string cacheFile) {
+			try {
+				using (HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {
+					length = response.Content.Headers.ContentLength ?? 0;
+					Stream stream = await response.Content.ReadAsStreamAsync();
+					MemoryStream body = new();
+					byte[] chunk = new byte[16384];
+					int read;
+					while ((read = await stream.ReadAsync(chunk, 0, chunk.Length)) > 0) {
+						body.Write(chunk, 0, read);
+						received += read;
+					}
+					data = body.ToArray();
+					if (!response.IsSuccessStatusCode)
+						failure = (int)response.StatusCode + " " + response.ReasonPhrase;
+					else if (cacheFile != null)
+						File.WriteAllBytes(cacheFile, data);
+				}
+			}
+			catch (Exception e) {
+				failure = e.Message;
+			}
+			done = true;
+		}
 
-        async Task Fetch(string url, string cacheFile)
-        {
-            try
-            {
-                using (HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel.Token))
-                {
-                    length = response.Content.Headers.ContentLength ?? 0;
-                    Stream stream = await response.Content.ReadAsStreamAsync(cancel.Token);
-                    MemoryStream body = new MemoryStream();
-                    byte[] chunk = new byte[16384];
-                    int read;
-                    while ((read = await stream.ReadAsync(chunk, 0, chunk.Length, cancel.Token)) > 0)
-                    {
-                        body.Write(chunk, 0, read);
-                        received += read;
-                    }
-                    data = body.ToArray();
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        failure = (int)response.StatusCode + " " + response.ReasonPhrase;
-                    }
-                    else if (cacheFile != null)
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
-                        File.WriteAllBytes(cacheFile, data);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                failure = e.Message;
-            }
-            done = true;
-        }
+		public bool isDone => done;
+		public string error => done ? failure : null;
+		public float progress => done ? 1 : length > 0 ? (float)received / length : 0;
+		public byte[] bytes => done ? data : new byte[0];
+		public string text => Encoding.UTF8.GetString(bytes);
 
-        public bool isDone { get { return done; } }
-        public string error { get { return done ? failure : null; } }
-        public float progress { get { return done ? 1 : length > 0 ? (float)received / length : 0; } }
-        public byte[] bytes { get { return done ? data : new byte[0]; } }
-        public string text { get { return Encoding.UTF8.GetString(bytes); } }
+		// Loads the bundle: its scenes can then be loaded by name.
+		public AssetBundle assetBundle => bundle ??= done && failure == null ? new AssetBundle(text) : null;
 
-        /// <summary>
-        /// Loads the bundle: its scenes can then be loaded by name.
-        /// </summary>
-        public AssetBundle assetBundle
-        {
-            get
-            {
-                if (bundle == null && done && failure == null)
-                    bundle = new AssetBundle(text);
-                return bundle;
-            }
-        }
+		// The scripts dispose of a download once it is done.
+		public void Dispose() { }
+	}
 
-        public void Dispose()
-        {
-            cancel.Cancel();
-        }
-    }
+	public class AssetBundle {
+		internal static readonly HashSet<string> scenes = new();
 
-    public class AssetBundle
-    {
-        internal static readonly HashSet<string> scenes = new HashSet<string>();
+		internal AssetBundle(string text) {
+			scenes.UnionWith(text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+		}
+	}
 
-        internal AssetBundle(string text)
-        {
-            foreach (string line in text.Split('\n'))
-            {
-                if (line.Trim() != string.Empty)
-                    scenes.Add(line.Trim());
-            }
-        }
-    }
-
-    public static class Caching
-    {
-        /// <summary>
-        /// The cache is a folder on disk, ready at once.
-        /// </summary>
-        public static bool ready { get { return true; } }
-    }
+	public static class Caching {
+		// The cache is a folder on disk, ready at once.
+		public static bool ready => true;
+	}
 }
