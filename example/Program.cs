@@ -1,9 +1,5 @@
 // The example: makes the scenes, wired as the editor would, and runs one typed command a frame.
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

@@ -13,6 +13,8 @@ public class LoadSceneHandler : MonoBehaviour
     Transform currentTrackable;
 
     public static LoadSceneHandler Instance;
+    // What hideScene turned off, so that showScene turns on only that.
+    HashSet<Component> hiddenComponents = new HashSet<Component>();
 
     void Awake()
     {
@@ -219,11 +221,15 @@ public class LoadSceneHandler : MonoBehaviour
 
                 foreach (Renderer r in renderers)
                 {
+                    if (r.enabled)
+                        hiddenComponents.Add(r);
                     r.enabled = false;
                 }
 
                 foreach (Collider c in colliders)
                 {
+                    if (c.enabled)
+                        hiddenComponents.Add(c);
                     c.enabled = false;
                 }
             }
@@ -253,12 +259,14 @@ public class LoadSceneHandler : MonoBehaviour
 
                     foreach (Renderer r in renderers)
                     {
-                        r.enabled = true;
+                        if (hiddenComponents.Remove(r))
+                            r.enabled = true;
                     }
 
                     foreach (Collider c in colliders)
                     {
-                        c.enabled = true;
+                        if (hiddenComponents.Remove(c))
+                            c.enabled = true;
                     }
                 }
             }

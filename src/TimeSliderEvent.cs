@@ -13,6 +13,9 @@ public class TimeSliderEvent : MonoBehaviour,IPointerDownHandler, IPointerUpHand
 
     public void OnPointerDown(PointerEventData eventData)
     {
+        // A new press stops a pending deselectTimer, so it can't clear the flag under the finger.
+        StopAllCoroutines();
+        deselecting = false;
         VideoHandler.Instance.sliderSelected = true;
     }
 

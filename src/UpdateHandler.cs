@@ -66,6 +66,7 @@ public class UpdateHandler : MonoBehaviour
         if (!www.isDone)
         {
             Debug.Log("Timeout, can not access data, continue to start scene");
+            www.Dispose();
             loadAssetBundlesFromCache();
         }
         else
@@ -73,11 +74,20 @@ public class UpdateHandler : MonoBehaviour
             if (string.IsNullOrEmpty(www.error))
             {
                 string temp = www.text;
-                JsonData = SimpleJSON.JSON.Parse(temp);
-                Debug.Log(JsonData.ToString());
-                // Any failure to parse JsonVersion as an int throws and ends this coroutine, so no
-                // scene is loaded.
-                int webJsonVersion = int.Parse(JsonData["JsonVersion"].Value);
+                int webJsonVersion;
+                try
+                {
+                    JsonData = SimpleJSON.JSON.Parse(temp);
+                    Debug.Log(JsonData.ToString());
+                    webJsonVersion = int.Parse(JsonData["JsonVersion"].Value);
+                }
+                catch (Exception e)
+                {
+                    // An answer without a readable JsonVersion continues with local data.
+                    Debug.Log("JSON error " + e.Message);
+                    loadAssetBundlesFromCache();
+                    yield break;
+                }
                 if (webJsonVersion == PlayerPrefs.GetInt("JsonDataVersion", 0))
                 {
                     //Content is on newest Version
@@ -139,6 +149,7 @@ public class UpdateHandler : MonoBehaviour
         float downloadSize = getAvailableNewDataSize();
         float allMegaByteLoaded = 0;
         float currentMegaByteLoaded = 0;
+        bool allLoaded = true;
 
         progressBarObject.SetActive(true);
 
@@ -171,6 +182,7 @@ public class UpdateHandler : MonoBehaviour
                     if (!string.IsNullOrEmpty(www.error))
                     {
                         Debug.Log("Fehler beim Laden des Assetbundles " + assetBundleURL + " " + www.error);
+                        allLoaded = false;
                     }
                     else
                     {
@@ -222,6 +234,7 @@ public class UpdateHandler : MonoBehaviour
                 if (!string.IsNullOrEmpty(www.error))
                 {
                     Debug.Log("Fehler beim Laden des Assetbundles " + JsonData["Videos"][i]["url"].Value + " " + www.error);
+                    allLoaded = false;
                 }
                 else
                 {
@@ -240,9 +253,10 @@ public class UpdateHandler : MonoBehaviour
 
         status.text = "Download läuft...\n<size=16>" + downloadSize.ToString("F1") + "/" + downloadSize.ToString("F1") + "MB</size>";
         int jsonVersion = int.Parse(JsonData["JsonVersion"].Value);
-        // The JSON version is stored even if some files failed; those files keep their old per-URL
-        // versions and still count as new data on the next check.
-        PlayerPrefs.SetInt("JsonDataVersion", jsonVersion);
+        // The JSON version is stored only when no file failed, so a failed file is offered again on
+        // the next check.
+        if (allLoaded)
+            PlayerPrefs.SetInt("JsonDataVersion", jsonVersion);
         progressBarObject.SetActive(false);
         yield return new WaitForEndOfFrame();
 

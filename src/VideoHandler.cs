@@ -132,8 +132,8 @@ public class VideoHandler : MonoBehaviour
                     closeVideoPlayer();
                     break;
 
-                // ActivateObjects comes from the last play call, so an end before any play call
-                // here would find it null.
+                // ActivateObjects comes from the play call that started the video, so an end before
+                // any play call here would find it null.
                 case VideoTrackable.EndType.CloseAndSetActive:
                     closeVideoPlayer();
                     for (int i = 0; i < ActivateObjects.Length; i++)
@@ -189,8 +189,6 @@ public class VideoHandler : MonoBehaviour
         // Paths are relative to persistentDataPath, the same folder the updater saves videos to.
         path = videoPath + path;
 
-        this.ActivateObjects = ActivateObjects;
-
         if (!videoIsLoading && !videoIsClosing && !Wait && !paused && !videoEnded && !LoadSceneHandler.Instance.IsSceneUnloading())
         {
             Debug.Log("playVideoFullscreen");
@@ -201,6 +199,7 @@ public class VideoHandler : MonoBehaviour
                 FullscreenVideoPlayerGameObject.SetActive(true);
                 CurrentPlayer = FullscreenVideoPlayer;
                 videoEndtype = endtype;
+                this.ActivateObjects = ActivateObjects;
                 isPlayingOnMarker = false;
                 VideoPlayerMarker.SetActive(false);
                 // The event is logged with the relative name stored in currentVideo, not the full
@@ -228,8 +227,6 @@ public class VideoHandler : MonoBehaviour
         {
             path = videoPath + path;
 
-            this.ActivateObjects = ActivateObjects;
-
             // This check comes after the previous player was ended, but before its fields are
             // replaced, so a playing material video is not taken over.
             if (CustomMaterialPlayer != null && CustomMaterialPlayer.GetCurrentState() == MediaPlayerCtrl.MEDIAPLAYER_STATE.PLAYING)
@@ -250,6 +247,7 @@ public class VideoHandler : MonoBehaviour
                 player.gameObject.SetActive(true);
                 CurrentPlayer = CustomMaterialPlayer;
                 videoEndtype = endtype;
+                this.ActivateObjects = ActivateObjects;
                 isPlayingOnMarker = isMarker;
                 if (!isMarker)
                     VideoPlayerMarker.SetActive(false);

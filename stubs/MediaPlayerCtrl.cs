@@ -1,6 +1,4 @@
 // Stand-in for the Easy Movie Texture video plug-in: it decodes nothing, reads the MP4 header's duration.
-using System;
-using System.IO;
 using System.Text;
 using UnityEngine;
 using static System.Buffers.Binary.BinaryPrimitives;

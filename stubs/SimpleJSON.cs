@@ -22,6 +22,6 @@ namespace SimpleJSON {
 		public int Count => element.ValueKind == JsonValueKind.Array ? element.GetArrayLength() : 0;
 		public string Value => element.ValueKind == JsonValueKind.String ? element.GetString() : element.ValueKind == JsonValueKind.Number ? element.GetRawText() : string.Empty;
 
-		public override string ToString() => element.ValueKind == JsonValueKind.Undefined ? string.Empty : element.GetRawText();
+		public override string ToString() => element.GetRawText();
 	}
 }

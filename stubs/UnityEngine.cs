@@ -1,12 +1,7 @@
 // Stand-in for the Unity engine, which can't run here; Engine is the host's side of it.
-using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Threading;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
@@ -56,6 +51,7 @@ namespace UnityEngine {
 	public class MonoBehaviour : Behaviour {
 		internal bool awoken, started;
 		public void StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
+		public void StopAllCoroutines() => Engine.routines.RemoveAll(r => r.owner == this);
 	}
 
 	public class Transform : Component {
@@ -63,10 +59,8 @@ namespace UnityEngine {
 		public Transform parent { get; private set; }
 
 		public void SetParent(Transform newParent) {
-			if (newParent == this) {
-				Debug.Log("Error: " + gameObject.name + " can't parent itself");
+			if (newParent == this)
 				return;
-			}
 			gameObject.sceneOfRoot = gameObject.scene;
 			if (parent != null)
 				parent.children.Remove(this);
@@ -119,7 +113,7 @@ namespace UnityEngine {
 	public static class Input {
 		internal static bool touched;
 		public static (float x, float y) mousePosition;
-		public static bool GetMouseButtonDown(int button) => button == 0 && touched;
+		public static bool GetMouseButtonDown(int button) => touched;
 	}
 
 	public static class PlayerPrefs {
@@ -154,13 +148,13 @@ namespace UnityEngine {
 		public const float frameTime = 1f / 32;
 		internal static readonly List<GameObject> objects = new();
 		internal static readonly Dictionary<string, Action> buildScenes = new();
-		static readonly List<Routine> routines = new();
+		internal static readonly List<Routine> routines = new();
 		internal static Scene sceneBeingMade;
 		static int frame;
 		static double time;
 		public static Action<string> makeBundleScene;
 
-		class Routine { public MonoBehaviour owner; public IEnumerator body; public int frame; public double until; }
+		internal class Routine { public MonoBehaviour owner; public IEnumerator body; public int frame; public double until; }
 
 		public static void AddScene(string name, Action make) => buildScenes[name] = make;
 
@@ -296,10 +290,6 @@ namespace UnityEngine.SceneManagement {
 		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode, false);
 
 		static AsyncOperation Load(string sceneName, LoadSceneMode mode, bool atOnce) {
-			if (!Application.CanStreamedLevelBeLoaded(sceneName)) {
-				Debug.Log("Error: scene " + sceneName + " can't be loaded");
-				return null;
-			}
 			AsyncOperation operation = new AsyncOperation { scene = new Scene(sceneName), mode = mode, atOnce = atOnce };
 			scenes.Add(operation.scene);
 			loads.Add(operation);
@@ -337,11 +327,7 @@ namespace UnityEngine.SceneManagement {
 			return true;
 		}
 
-		public static void MoveGameObjectToScene(GameObject go, Scene scene) {
-			if (go.transform.parent != null || !scenes.Contains(scene))
-				throw new ArgumentException("only a root object moves to a loaded scene");
-			go.sceneOfRoot = scene;
-		}
+		public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.sceneOfRoot = scene;
 
 		internal static void Reset() {
 			scenes.Clear();

@@ -1,10 +1,5 @@
 // Stand-in for Unity's WWW, Caching and AssetBundle; a bundle here is a text file of scene names.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Net.Http;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace UnityEngine {
 	public class WWW : IDisposable {
@@ -63,7 +58,7 @@ namespace UnityEngine {
 		// Loads the bundle: its scenes can then be loaded by name.
 		public AssetBundle assetBundle => bundle ??= done && failure == null ? new AssetBundle(text) : null;
 
-		// The scripts dispose of a download once it is done.
+		// Releases nothing here.
 		public void Dispose() { }
 	}
 

@@ -1,12 +1,7 @@
 // Serves the example's content (stubs/content) on 127.0.0.1, changed as asked, and starts the app.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -14,7 +9,7 @@ using Xunit;
 public sealed class Content : IDisposable {
 	readonly HttpListener listener = new();
 	public readonly Dictionary<string, byte[]> files = new();
-	readonly List<string> requests = new();
+	public int bundleRequests;
 	static readonly string content = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/content");
 	public readonly string url;
 	public bool silent;
@@ -43,19 +38,14 @@ public sealed class Content : IDisposable {
 		while (listener.IsListening) {
 			HttpListenerContext context = await listener.GetContextAsync();
 			string path = context.Request.Url.AbsolutePath;
-			lock (requests)
-				requests.Add(path);
+			if (path.StartsWith("/bundles/"))
+				Interlocked.Increment(ref bundleRequests);
 			if (!silent) {
 				context.Response.StatusCode = files.ContainsKey(path) ? 200 : 404;
-				context.Response.OutputStream.Write(files.ContainsKey(path) ? files[path] : Encoding.UTF8.GetBytes("not found"));
+				context.Response.OutputStream.Write(files.ContainsKey(path) ? files[path] : new byte[0]);
 				context.Response.Close();
 			}
 		}
-	}
-
-	public int BundleRequests() {
-		lock (requests)
-			return requests.Count(r => r.StartsWith("/bundles/"));
 	}
 
 	// A new data folder unless it starts again; then the offer's button.

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -14,21 +12,24 @@ public class JobTests {
 
 	static bool Shown(string scene) => SceneManager.GetSceneByName(scene).isLoaded && Shows(contents[scene]);
 
-	// Same or older JsonVersion, HTTP error, no answer in 10 s, a skipped offer of the newer house.
+	// Same or older JsonVersion, HTTP error, no answer in 10 s, no JSON, a skipped offer of the newer house.
 	[Theory]
 	[InlineData("same")]
 	[InlineData("older")]
 	[InlineData("error")]
 	[InlineData("silent")]
 	[InlineData("skip")]
+	[InlineData("broken")]
 	public void AStartWithoutDownloadOpensTheCachedBundles(string answer) {
 		using (Content content = new()) {
 			content.Start("download");
-			int bundleRequests = content.BundleRequests();
+			int bundleRequests = content.bundleRequests;
 			content.Publish(answer == "older" ? 0 : answer == "skip" ? 2 : 1, answer == "skip" ? 2 : 1);
 			content.silent = answer == "silent";
 			if (answer == "error")
 				content.files.Remove("/JsonInfo.json");
+			if (answer == "broken")
+				content.files["/JsonInfo.json"] = "<html>"u8.ToArray();
 			content.Start(again: true);
 			if (answer == "skip") {
 				Assert.True(RunUntil(() => Visible("SkipButton")));
@@ -37,7 +38,7 @@ public class JobTests {
 			}
 			Assert.True(RunUntil(StartSceneLoaded, 12));
 			Assert.True(Application.CanStreamedLevelBeLoaded("House"));
-			Assert.Equal(bundleRequests, content.BundleRequests());
+			Assert.Equal(bundleRequests, content.bundleRequests);
 		}
 	}
 
@@ -60,6 +61,8 @@ public class JobTests {
 			Assert.Equal(0, PlayerPrefs.GetInt(content.url + "/videos/.."));
 			Assert.Equal(1, PlayerPrefs.GetInt(content.url + "/bundles/house"));
 			Assert.True(Application.CanStreamedLevelBeLoaded("Garden"));
+			content.Start(again: true);
+			Assert.True(RunUntil(() => Visible("DownloadButton")));
 		}
 	}
 
@@ -67,7 +70,7 @@ public class JobTests {
 	public void WithoutContentTargetsShowTheDownloadInformationAndTheLinkOpens() {
 		using (Content content = new()) {
 			content.Start("skip");
-			Assert.Equal(0, content.BundleRequests());
+			Assert.Equal(0, content.bundleRequests);
 			Run("see house");
 			Run("see tour");
 			Engine.Run(0.5f);
@@ -107,6 +110,10 @@ public class JobTests {
 			Assert.True(!Shown("House") && !house.GetComponent<Collider>().enabled);
 			Run("see house");
 			Assert.True(Shown("House") && house.GetComponent<Collider>().enabled);
+			house.GetComponent<Renderer>().enabled = false;
+			Run("lose house");
+			Run("see house");
+			Assert.True(!Shown("House") && house.GetComponent<Collider>().enabled);
 			Run("lose house");
 			Run("see garden");
 			Assert.True(RunUntil(() => Visible("LoadingProgress")));
