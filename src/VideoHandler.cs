@@ -316,7 +316,7 @@ public class VideoHandler : MonoBehaviour
         {
             float currentSeconds = CurrentPlayer.GetSeekPosition() / 1000;
             // A duration of 0, before the player knows it, counts as 0 percent.
-            float percent = CurrentPlayer.GetDuration() == 0 ? 0 : (float)CurrentPlayer.GetSeekPosition() / (float)CurrentPlayer.GetDuration() * 100;
+            float percent = CurrentPlayer.GetDuration() == 0 ? 0 : (float)CurrentPlayer.GetSeekPosition() / CurrentPlayer.GetDuration() * 100;
             GoogleTracker.Instance.trackEvent("Video Stop", currentVideo, "Abbruch nach " + (long)currentSeconds + " Sekunden", Convert.ToInt64(percent));
         }
         
@@ -433,7 +433,7 @@ public class VideoHandler : MonoBehaviour
                 {
                     setVideoTimeText();
                     if (CurrentPlayer.GetDuration() != 0)
-                        timeSlider.value = (float)CurrentPlayer.GetSeekPosition() / (float)CurrentPlayer.GetDuration();
+                        timeSlider.value = (float)CurrentPlayer.GetSeekPosition() / CurrentPlayer.GetDuration();
                 }
                 else
                 {
@@ -545,7 +545,7 @@ public class VideoHandler : MonoBehaviour
 
     public void setVideoTimeSlider()
     {
-        if (videoControls.activeInHierarchy && CurrentPlayer != null && CurrentPlayer != null)
+        if (videoControls.activeInHierarchy && CurrentPlayer != null)
         {
             // After the end, Play must run before the seek, so both are done in a coroutine and
             // seekTo stops it from starting twice.

@@ -95,7 +95,7 @@ public class VideoTrackable : MonoBehaviour {
 	/// </summary>
 	private bool isTracking() {
 		for(int i = 0; i < Trackables.Length; ++i) {
-			if(Trackables[i].enabled == true) {
+			if(Trackables[i].enabled) {
 				return true;
 			}
 		}
