@@ -180,7 +180,7 @@ public class LoadSceneHandler : MonoBehaviour
             RootForAddedScene = new GameObject();
 
             //add separate gameobject to move all object to the scene
-            SceneManager.MoveGameObjectToScene(RootForAddedScene.gameObject, SceneManager.GetSceneByName(loadedScene));
+            SceneManager.MoveGameObjectToScene(RootForAddedScene, SceneManager.GetSceneByName(loadedScene));
 
             // The root itself is among these root objects, and its own SetParent call is rejected
             // by Unity because an object cannot be its own parent.

@@ -20,7 +20,6 @@ namespace UnityEngine {
 		}
 
 		public Transform transform => (Transform)components[0];
-		public GameObject gameObject => this;
 		public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 		internal Scene scene => transform.parent == null ? sceneOfRoot : transform.parent.gameObject.scene;
 
