@@ -45,10 +45,9 @@ public class UpdateHandler : MonoBehaviour
 
         // Seconds since 1970 are appended as a query string so each request has a new URL and no
         // cached JSON is returned.
-        TimeSpan span = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0).ToLocalTime();
-        double doubleSpan = span.TotalSeconds;
+        TimeSpan span = DateTime.Now - DateTime.UnixEpoch.ToLocalTime();
 
-        string jsonInfo = URL_JsonInfo + "?" + doubleSpan;
+        string jsonInfo = URL_JsonInfo + "?" + span.TotalSeconds;
 
         WWW www = new WWW(jsonInfo);
         status.text = "Suche nach Updates...";
@@ -73,11 +72,11 @@ public class UpdateHandler : MonoBehaviour
         {
             if (string.IsNullOrEmpty(www.error))
             {
-                string temp = www.text;
+                string jsonText = www.text;
                 int webJsonVersion;
                 try
                 {
-                    JsonData = SimpleJSON.JSON.Parse(temp);
+                    JsonData = SimpleJSON.JSON.Parse(jsonText);
                     Debug.Log(JsonData.ToString());
                     webJsonVersion = int.Parse(JsonData["JsonVersion"].Value);
                 }
@@ -97,7 +96,7 @@ public class UpdateHandler : MonoBehaviour
                 {
                     // The new JSON is stored before the download starts, so a later cache load
                     // reads the newer lists even if the download is skipped.
-                    WriteFile(JsonFileLocalStorage, temp);
+                    WriteFile(JsonFileLocalStorage, jsonText);
                     //Webversion is newer, show info message
                     showNewInformation();
                 }
@@ -156,14 +155,12 @@ public class UpdateHandler : MonoBehaviour
         for (int i = 0; i < JsonData["AssetBundles"].Count; i++)
         {
             int bundleVersion = int.Parse(JsonData["AssetBundles"][i]["version"].Value);
-            string assetBundleURL = string.Empty;
-            assetBundleURL = JsonData["AssetBundles"][i]["url_Android"].Value;
+            string assetBundleURL = JsonData["AssetBundles"][i]["url_Android"].Value;
             // Each bundle URL is its own PlayerPrefs key holding the last stored version; a
             // missing key reads as 0.
             if (bundleVersion > PlayerPrefs.GetInt(assetBundleURL))
             {
-                float fileSize = 0;
-                fileSize = float.Parse(JsonData["AssetBundles"][i]["size_Android"].Value);
+                float fileSize = float.Parse(JsonData["AssetBundles"][i]["size_Android"].Value);
                 using (WWW www = WWW.LoadFromCacheOrDownload(assetBundleURL, bundleVersion))
                 {
                     while (!www.isDone)
@@ -279,8 +276,7 @@ public class UpdateHandler : MonoBehaviour
     string getName(string path)
     {
         int pos = path.LastIndexOf("/");
-        string result = path.Substring(pos + 1);
-        return result;
+        return path.Substring(pos + 1);
     }
 
     float getAvailableNewDataSize()
@@ -289,12 +285,10 @@ public class UpdateHandler : MonoBehaviour
         for (int i = 0; i < JsonData["AssetBundles"].Count; i++)
         {
             int bundleVersion = int.Parse(JsonData["AssetBundles"][i]["version"].Value);
-            string assetBundleURL = string.Empty;
-            assetBundleURL = JsonData["AssetBundles"][i]["url_Android"].Value;
+            string assetBundleURL = JsonData["AssetBundles"][i]["url_Android"].Value;
             if (bundleVersion > PlayerPrefs.GetInt(assetBundleURL))
             {
-                float fileSize = 0;
-                fileSize = float.Parse(JsonData["AssetBundles"][i]["size_Android"].Value);
+                float fileSize = float.Parse(JsonData["AssetBundles"][i]["size_Android"].Value);
                 dataSize += fileSize;
             }
         }
@@ -344,8 +338,7 @@ public class UpdateHandler : MonoBehaviour
 
         for (int i = 0; i < JsonData["AssetBundles"].Count; i++)
         {
-            string assetBundleURL = string.Empty;
-            assetBundleURL = JsonData["AssetBundles"][i]["url_Android"].Value;
+            string assetBundleURL = JsonData["AssetBundles"][i]["url_Android"].Value;
             // Only bundles with a stored version above 0, meaning downloaded at least once, are
             // loaded.
             if (PlayerPrefs.GetInt(assetBundleURL) > 0)
