@@ -427,7 +427,7 @@ public class VideoHandler : MonoBehaviour
     {
         if (showControls && !isPlayingOnMarker)
         {
-            if (FullscreenVideoPlayerGameObject.activeInHierarchy || CustomMaterialPlayerGameobjectExitsAndIsActiv())
+            if (FullscreenVideoPlayerGameObject.activeInHierarchy || CustomMaterialPlayerGameobjectExistsAndIsActiv())
             {
                 if (!sliderSelected)
                 {
@@ -474,7 +474,7 @@ public class VideoHandler : MonoBehaviour
         }
     }
 
-    bool CustomMaterialPlayerGameobjectExitsAndIsActiv()
+    bool CustomMaterialPlayerGameobjectExistsAndIsActiv()
     {
         if (CustomMaterialPlayerGameobject != null && CustomMaterialPlayerGameobject.activeInHierarchy)
             return true;
